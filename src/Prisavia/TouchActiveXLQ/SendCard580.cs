@@ -400,12 +400,11 @@ namespace Prisavia.TouchActiveXLQ
                             break;
                         }
                     }
-                    // Track 1 data runs from two bytes after its separator up to two bytes before
-                    // the next one. Example: bytes 1F 'Y' 'A' 'B' x 1F give indexes 0 to 5 and
-                    // track 1 "AB"; the x at index 4 is dropped.
+                    // Track 1 data runs from two bytes after its separator up to the next one.
+                    // Example: bytes 1F 'Y' 'A' 'B' 1F give indexes 0 to 4 and track 1 "AB".
                     switch(Rxdata[_track1+1]){
                             case (byte)'Y':
-                                for (i = _track1 + 2; i < _track2 - 1; i++)
+                                for (i = _track1 + 2; i < _track2; i++)
                                 {
                                     _track1Data += (char)Rxdata[i];
                                 }
