@@ -7,23 +7,14 @@
  *   "99"  a command this stand-in does not know */
 #include "port.h"
 
-static struct box box;
-static unsigned int handle;  /* the open device's handle, 0 when none is open */
-static unsigned int opened;  /* handles given out so far */
-static int rf_card;          /* a card is at the RF position */
+static int rf_card;  /* a card is at the RF position */
 
 unsigned int CommOpenWithBaut(const char *port, unsigned int baudrate)
 {
-    if (load_box(port, &box) != 0)
-        return 0;
-    rf_card = 0;
-    return handle = ++opened;
-}
-
-int CommClose(unsigned int com_handle)
-{
-    handle = 0;
-    return 0;
+    unsigned int opened_handle = open_box(port);
+    if (opened_handle != 0)
+        rf_card = 0;
+    return opened_handle;
 }
 
 static int refuse(unsigned char *reply_type, unsigned char *st1, unsigned char *st2, const char *code)
@@ -39,7 +30,7 @@ int ExecuteCommand(unsigned int com_handle, unsigned char addr, unsigned char cm
                    unsigned char *st0, unsigned char *st1, unsigned char *st2,
                    unsigned short *rx_len, unsigned char *rx_data)
 {
-    if (handle == 0 || com_handle != handle)
+    if (!is_open(com_handle))
         return 1;
     if ((cm == '0' && pm == '0') || (cm == '3' && (pm == '0' || pm == '1'))) {
         *reply_type = 'P';

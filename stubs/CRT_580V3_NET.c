@@ -8,28 +8,14 @@
 #define SEPARATOR 0x1F
 #define CLOSING 0x03
 
-static struct box box;
-static unsigned int handle;  /* the open device's handle, 0 when none is open */
-static unsigned int opened;  /* handles given out so far */
-static const char *reader;   /* the card in the reader, or NULL */
-
-static int is_open(unsigned int com_handle)
-{
-    return handle != 0 && com_handle == handle;
-}
+static const char *reader;  /* the card in the reader, or NULL */
 
 unsigned int CommOpenWithBaut(const char *port, unsigned char baud_option)
 {
-    if (load_box(port, &box) != 0)
-        return 0;
-    reader = NULL;
-    return handle = ++opened;
-}
-
-int CommClose(unsigned int com_handle)
-{
-    handle = 0;
-    return 0;
+    unsigned int opened_handle = open_box(port);
+    if (opened_handle != 0)
+        reader = NULL;
+    return opened_handle;
 }
 
 int CRT580_Reset(unsigned int com_handle, unsigned char addr_h, unsigned char addr_l, unsigned char eject)
