@@ -136,10 +136,7 @@ namespace Prisavia.TouchActiveXLQ
         ///<param name="erroeMessage">错误信息</param>
         public static bool InitSendCard(out string erroeMessage)
         {
-            // TxData and Rxdata are allocated but never passed to the driver here.
             byte _Addrl, _Addrh, _eject;
-            byte[] TxData = new byte[1024];
-            byte[] Rxdata = new byte[1024];
 
             //设置地址
             _Addrh = (byte)'0';
@@ -168,8 +165,6 @@ namespace Prisavia.TouchActiveXLQ
             if (Hdle != 0)
             {
                 byte _Addrl, _Addrh;
-                byte[] TxData = new byte[1024];
-                byte[] Rxdata = new byte[1024];
                 //设置地址
                 _Addrh = (byte)'0';
                 _Addrl = (byte)'0';
@@ -202,8 +197,6 @@ namespace Prisavia.TouchActiveXLQ
             if (Hdle != 0)
             {
                 byte _Addrl, _Addrh;
-                byte[] TxData = new byte[1024];
-                byte[] Rxdata = new byte[1024];
                 //设置地址
                 _Addrh = (byte)'0';
                 _Addrl = (byte)'0';
@@ -234,8 +227,6 @@ namespace Prisavia.TouchActiveXLQ
             if (Hdle != 0)
             {
                 byte _Addrl, _Addrh;
-                byte[] TxData = new byte[1024];
-                byte[] Rxdata = new byte[1024];
                 //设置地址
                 _Addrh = (byte)'0';
                 _Addrl = (byte)'0';
@@ -277,8 +268,6 @@ namespace Prisavia.TouchActiveXLQ
             if (Hdle != 0)
             {
                 byte _Addrl, _Addrh;
-                byte[] TxData = new byte[1024];
-                byte[] Rxdata = new byte[1024];
                 //设置地址
                 _Addrh = (byte)'0';
                 _Addrl = (byte)'0';
@@ -309,8 +298,6 @@ namespace Prisavia.TouchActiveXLQ
             if (Hdle != 0)
             {
                 byte _Addrl, _Addrh;
-                byte[] TxData = new byte[1024];
-                byte[] Rxdata = new byte[1024];
                 //设置地址
                 _Addrh = (byte)'0';
                 _Addrl = (byte)'0';
@@ -348,7 +335,6 @@ namespace Prisavia.TouchActiveXLQ
             {
                 byte _Addrl, _Addrh,_trackHH,_track;
                 UInt16 dataLen;
-                byte[] TxData = new byte[1024];
                 byte[] Rxdata = new byte[1024];
                 //设置地址
                 _Addrh = (byte)'0';
