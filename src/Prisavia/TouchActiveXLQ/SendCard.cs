@@ -65,7 +65,7 @@ namespace Prisavia.TouchActiveXLQ
             // Returns false when nothing is open. Hdle is cleared whatever CommClose returns.
             if (Hdle != 0)
             {
-                int ret = CommClose(Hdle);                  //关闭串口
+                CommClose(Hdle);                            //关闭串口
                 Hdle = 0;                                   //将句柄置为0
                 return true;
             }

@@ -123,7 +123,7 @@ namespace Prisavia.TouchActiveXLQ
             // later open always starts fresh.
             if (Hdle != 0)
             {
-                int ret = CommClose(Hdle);                  //关闭串口
+                CommClose(Hdle);                            //关闭串口
                 Hdle = 0;                                   //将句柄置为0
                 return true;
             }
