@@ -333,20 +333,20 @@ namespace Prisavia.TouchActiveXLQ
             track3Data = "";
             if (Hdle != 0)
             {
-                byte _Addrl, _Addrh,_trackHH,_track;
+                byte _Addrl, _Addrh,_mode,_track;
                 UInt16 dataLen;
                 byte[] Rxdata = new byte[1024];
                 //设置地址
                 _Addrh = (byte)'0';
                 _Addrl = (byte)'0';
                 //设置轨道号
-                _trackHH = (byte)'0';
+                _mode = (byte)'0';
                 // Mode '0' and track '7' go to the driver as given. The reply holds three track
                 // fields in Rxdata, and dataLen is set by the driver.
                 _track = (byte)'7';
                 dataLen = 0;
 
-                int ret = MC_UploadTrack(Hdle, _Addrh, _Addrl, _trackHH, _track, Rxdata, ref dataLen);
+                int ret = MC_UploadTrack(Hdle, _Addrh, _Addrl, _mode, _track, Rxdata, ref dataLen);
 
                 if (ret == 0) //执行成功
                 {
